@@ -1,16 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Web;
-using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using System.Data.SqlClient;
 using Microsoft.Office.Server.Search.Administration;
 using System.Data;
 using System.Data.Sql;
 using System.Reflection;
-using Microsoft.SharePoint.WebPartPages;
 using System.Web.UI.WebControls;
-using Microsoft.SharePoint.WebControls;
 using System.Security.Cryptography;
 
 

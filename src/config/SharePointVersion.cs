@@ -2,8 +2,6 @@ using System;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
-using Microsoft.SharePoint;
-using Microsoft.SharePoint.WebControls;
 
 namespace config
 {

@@ -1,0 +1,34 @@
+using System;
+using Microsoft.SharePoint.Administration;
+
+namespace SharePointReports
+{
+    class Program
+    {
+        static void Main(string[] args)
+        {
+            if (SPFarm.Local == null)
+            {
+                System.Console.WriteLine("No SharePoint farm on this machine.");
+                return;
+            }
+            foreach (SPWebApplication webApp in SPWebService.ContentService.WebApplications)
+            {
+                foreach (SPContentDatabase contentDB in webApp.ContentDatabases)
+                {
+                    System.Console.WriteLine("Content Database : " + contentDB.Name + "  Size : " + util.ByteUnits.ConvertBytesToMB(contentDB.DiskSizeRequired) + " MB");
+                    if (!config.SharePointVersion.IsSP2007())
+                    {
+                        ServiceAppReporter.GetContentDBDetailsforSP2010(contentDB);
+                    }
+                }
+            }
+            // SharePoint 2007 has no service applications.
+            if (!config.SharePointVersion.IsSP2007())
+            {
+                ServiceAppReporter.GetSPServiceApplications();
+                ServiceAppReporter.GetServiceApplicationProxies();
+            }
+        }
+    }
+}
