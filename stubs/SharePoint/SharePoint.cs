@@ -16,11 +16,11 @@ namespace Microsoft.SharePoint.Administration
         public string Name { get; set; }
         public SPObjectStatus Status { get; set; }
 
-        internal T Read<T>(XElement e) where T : SPPersistedObject
+        internal virtual SPPersistedObject Read(XElement e)
         {
             Name = (string)e.Attribute("Name");
             Status = (SPObjectStatus)Enum.Parse(typeof(SPObjectStatus), (string)e.Attribute("Status") ?? "Online");
-            return (T)this;
+            return this;
         }
     }
 
@@ -47,7 +47,7 @@ namespace Microsoft.SharePoint.Administration
                     SPWebApplication webApp = new SPWebApplication();
                     foreach (XElement c in w.Elements("ContentDatabase"))
                     {
-                        SPContentDatabase db = new SPContentDatabase().Read<SPContentDatabase>(c);
+                        SPContentDatabase db = (SPContentDatabase)new SPContentDatabase().Read(c);
                         db.DiskSizeRequired = (long)c.Attribute("DiskSizeRequired");
                         db.RemoteBlobStorageSettings.Enabled = (bool)c.Attribute("RemoteBlobStorageEnabled");
                         webApp.ContentDatabases.Add(db);
@@ -63,9 +63,10 @@ namespace Microsoft.SharePoint.Administration
                         SPServiceApplication app = (SPServiceApplication)Activator.CreateInstance(type == null ? typeof(SPServiceApplication) : typeof(SPFarm).Assembly.GetType(type, true));
                         foreach (XElement d in a.Elements())
                         {
-                            app.Add(d.Name.LocalName, new SPDatabase().Read<SPDatabase>(d));
+                            app.Add(d.Name.LocalName, (SPDatabase)new SPDatabase().Read(d));
                         }
-                        service.Applications.Add(app.Read<SPServiceApplication>(a));
+                        app.Read(a);
+                        service.Applications.Add(app);
                     }
                     farm.Services.Add(service);
                 }
@@ -74,7 +75,7 @@ namespace Microsoft.SharePoint.Administration
                     SPServiceProxy proxy = new SPServiceProxy();
                     foreach (XElement a in p.Elements("ApplicationProxy"))
                     {
-                        proxy.ApplicationProxies.Add(new SPServiceApplicationProxy().Read<SPServiceApplicationProxy>(a));
+                        proxy.ApplicationProxies.Add((SPServiceApplicationProxy)new SPServiceApplicationProxy().Read(a));
                     }
                     farm.ServiceProxies.Add(proxy);
                 }
@@ -98,10 +99,10 @@ namespace Microsoft.SharePoint.Administration
     {
         public string DatabaseConnectionString { get; private set; }
 
-        internal new T Read<T>(XElement e) where T : SPDatabase
+        internal override SPPersistedObject Read(XElement e)
         {
             DatabaseConnectionString = (string)e.Attribute("ConnectionString");
-            return base.Read<T>(e);
+            return base.Read(e);
         }
     }
 
