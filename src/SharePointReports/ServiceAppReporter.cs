@@ -77,10 +77,10 @@ namespace SharePointReports
         public static void GetContentDBDetailsforSP2010(SPContentDatabase contentDB)
         {
             // target for SP2010
-            Microsoft.SharePoint.Administration.SPRemoteBlobStorageSettings rbss13 = contentDB.RemoteBlobStorageSettings;
+            Microsoft.SharePoint.Administration.SPRemoteBlobStorageSettings rbsSettings = contentDB.RemoteBlobStorageSettings;
             // This reads only the Enabled flag. The provider and its configuration are not
             // reported.
-            System.Console.WriteLine("  Remote Blob Storage Enabled : " + rbss13.Enabled);
+            System.Console.WriteLine("  Remote Blob Storage Enabled : " + rbsSettings.Enabled);
 
         }
         public static void GetServiceApplicationProxies()
@@ -139,10 +139,10 @@ namespace SharePointReports
             if (null != db)
             {
                 System.Console.WriteLine("         Database                 : " + db.Name + "  Status : " + db.Status);
-                string td = ServiceAppReporter.CheckServAppDBAccess(db.DatabaseConnectionString, db.Name);
-                if (td != string.Empty)
+                string access = ServiceAppReporter.CheckServAppDBAccess(db.DatabaseConnectionString, db.Name);
+                if (access != string.Empty)
                 {
-                    System.Console.WriteLine("         Account " + System.Environment.UserDomainName + "\\" + System.Environment.UserName + " has access : " + td);
+                    System.Console.WriteLine("         Account " + System.Environment.UserDomainName + "\\" + System.Environment.UserName + " has access : " + access);
                 }
                 else
                 {
@@ -202,10 +202,10 @@ namespace SharePointReports
                                         if (null != db)
                                         {
                                             System.Console.WriteLine("         Database                 : " + db.Name + "  Status : " + db.Status);
-                                            string td = ServiceAppReporter.CheckServAppDBAccess(db.DatabaseConnectionString, db.Name);
-                                            if (td != string.Empty)
+                                            string access = ServiceAppReporter.CheckServAppDBAccess(db.DatabaseConnectionString, db.Name);
+                                            if (access != string.Empty)
                                             {
-                                                System.Console.WriteLine("         Account " + System.Environment.UserDomainName + "\\" + System.Environment.UserName + " has access : " + td);
+                                                System.Console.WriteLine("         Account " + System.Environment.UserDomainName + "\\" + System.Environment.UserName + " has access : " + access);
                                             }
                                             else
                                             {
@@ -221,36 +221,36 @@ namespace SharePointReports
                                     // on the full type name. A subclass reports a different name
                                     // and falls to the default branch instead.
                                     SearchServiceApplication searchServiceApp = serviceApp as SearchServiceApplication;
-                                    List<SPDatabase> dbSoploCollect = new List<SPDatabase>();
+                                    List<SPDatabase> dbSearchCollect = new List<SPDatabase>();
 		                            // get the global managed databases
-						            SPDatabase retVal = searchServiceApp.SearchAdminDatabase;
-						            if (null != retVal)
+						            SPDatabase adminDB = searchServiceApp.SearchAdminDatabase;
+						            if (null != adminDB)
 						            {
-							            dbSoploCollect.Add(retVal);
+							            dbSearchCollect.Add(adminDB);
 		 				            }
 
 		                            // gets the service application specified managed databases
         			                foreach (CrawlStore cs in searchServiceApp.CrawlStores)
 							            if (null != cs.Database)
 							            { 
-								            dbSoploCollect.Add((SPDatabase) cs.Database);
+								            dbSearchCollect.Add((SPDatabase) cs.Database);
 							            }
 			
 		                            foreach (PropertyStore ps in searchServiceApp.PropertyStores)
 							            if (null != ps.Database)
 							            { 
-								            dbSoploCollect.Add((SPDatabase) ps.Database);
+								            dbSearchCollect.Add((SPDatabase) ps.Database);
 							            }
 
-						            foreach (SPDatabase db in dbSoploCollect)
+						            foreach (SPDatabase db in dbSearchCollect)
 						            {
 							            if (null != db)
 							            {
 								            System.Console.WriteLine("         Database                 : " + db.Name + "  Status : " + db.Status);
-								            string td = ServiceAppReporter.CheckServAppDBAccess(db.DatabaseConnectionString, db.Name);
-								            if (td != string.Empty)
+								            string access = ServiceAppReporter.CheckServAppDBAccess(db.DatabaseConnectionString, db.Name);
+								            if (access != string.Empty)
 								            {
-									            System.Console.WriteLine("         Account " + System.Environment.UserDomainName + "\\" + System.Environment.UserName + " has access : " + td);
+									            System.Console.WriteLine("         Account " + System.Environment.UserDomainName + "\\" + System.Environment.UserName + " has access : " + access);
 								            }
 								            else
 								            {
