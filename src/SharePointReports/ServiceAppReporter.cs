@@ -22,7 +22,7 @@ namespace SharePointReports
         /// fails, for example when the login is refused. Callers print FALSE for the empty case as
         /// well, so a connection error and a denied access look the same in the output.
         /// </summary>
-        public static string CheckServAppDBAccess(string connectionstring, string contentDBname)
+        public static string CheckServAppDBAccess(string connectionstring, string dbName)
         {
             string s = string.Empty;
             try
@@ -39,7 +39,7 @@ namespace SharePointReports
                     cmd.CommandText = "SELECT HAS_DBACCESS(@dbName)";
                     // A null name becomes an empty string so that AddWithValue gets a typed value
                     // and not a null reference.
-                    cmd.Parameters.AddWithValue("@dbName", (object)contentDBname ?? string.Empty);
+                    cmd.Parameters.AddWithValue("@dbName", (object)dbName ?? string.Empty);
 
                     System.Data.SqlClient.SqlDataAdapter da = new System.Data.SqlClient.SqlDataAdapter(cmd);
                     System.Data.DataSet ds = new System.Data.DataSet();
@@ -68,7 +68,7 @@ namespace SharePointReports
             }
             catch (Exception ex)
             {
-                System.Console.WriteLine(" Exception in talking to the database " + contentDBname + " Message : " + ex.Message);
+                System.Console.WriteLine(" Exception in talking to the database " + dbName + " Message : " + ex.Message);
                 s = string.Empty;
             }
             return s;
@@ -95,9 +95,9 @@ namespace SharePointReports
                 foreach (SPServiceProxy sp in proxyColl)
                 {
                     SPServiceApplicationProxyCollection serviceApplicationProxies = sp.ApplicationProxies;
-                    foreach (SPServiceApplicationProxy service in serviceApplicationProxies)
+                    foreach (SPServiceApplicationProxy appProxy in serviceApplicationProxies)
                     {
-                        System.Console.WriteLine("     Service Application Proxy " + cnt + " : " + service.Name + "  Status : " + service.Status.ToString());
+                        System.Console.WriteLine("     Service Application Proxy " + cnt + " : " + appProxy.Name + "  Status : " + appProxy.Status.ToString());
                         cnt++;
                     }
                 }
@@ -156,10 +156,10 @@ namespace SharePointReports
         {
             try
             {
-                SPServiceCollection serviceInstances = SPFarm.Local.Services; 
+                SPServiceCollection services = SPFarm.Local.Services; 
                 System.Console.WriteLine("Service Application details");
                 int cnt = 1;
-                foreach (SPService sp in serviceInstances)
+                foreach (SPService sp in services)
                 {
                     foreach (SPServiceApplication serviceApp in sp.Applications)
                     {
