@@ -39,7 +39,7 @@ namespace SharePointReports
                     cmd.CommandText = "SELECT HAS_DBACCESS(@dbName)";
                     // A null name becomes an empty string so that AddWithValue gets a typed value
                     // and not a null reference.
-                    cmd.Parameters.AddWithValue("@dbName", (object)dbName ?? string.Empty);
+                    cmd.Parameters.AddWithValue("@dbName", dbName ?? string.Empty);
 
                     System.Data.SqlClient.SqlDataAdapter da = new System.Data.SqlClient.SqlDataAdapter(cmd);
                     System.Data.DataSet ds = new System.Data.DataSet();
@@ -117,8 +117,7 @@ namespace SharePointReports
                 // publicly on every service application type; Public is kept so that public
                 // properties with the same name still resolve.
                 System.Reflection.PropertyInfo property = type.GetProperty(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public);
-                object value1 = property.GetValue(instance, null);
-                return value1;
+                return property.GetValue(instance, null);
             }
             catch (Exception)
             {
@@ -233,13 +232,13 @@ namespace SharePointReports
         			                foreach (CrawlStore cs in searchServiceApp.CrawlStores)
 							            if (null != cs.Database)
 							            { 
-								            dbSearchCollect.Add((SPDatabase) cs.Database);
+								            dbSearchCollect.Add(cs.Database);
 							            }
 			
 		                            foreach (PropertyStore ps in searchServiceApp.PropertyStores)
 							            if (null != ps.Database)
 							            { 
-								            dbSearchCollect.Add((SPDatabase) ps.Database);
+								            dbSearchCollect.Add(ps.Database);
 							            }
 
 						            foreach (SPDatabase db in dbSearchCollect)

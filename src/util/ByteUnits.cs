@@ -7,15 +7,13 @@ namespace util
     {
         public static double ConvertBytesToMB(long bytes)
         {
-            double uiMBResult = bytes / 1024d/1024d;
             // Banker's rounding: an exact tie at the third decimal goes to the even last digit.
-            return Math.Round(uiMBResult, 2, MidpointRounding.ToEven);
+            return Math.Round(bytes / 1024d/1024d, 2, MidpointRounding.ToEven);
         }
         
        public static double ConvertBytesToKB(long bytes)
         {
-            double uiKBResult = bytes / 1024d;
-            return Math.Round(uiKBResult, 2, MidpointRounding.ToEven);
+            return Math.Round(bytes / 1024d, 2, MidpointRounding.ToEven);
         }
     }
 }
